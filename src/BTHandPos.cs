@@ -772,6 +772,16 @@ namespace DeviceSDK
             }
 
             /// <summary>
+            /// 实现父类的GetUID方法，UID为前4字节，倒序输出
+            /// </summary>
+            /// <returns>标签UID</returns>
+            public override string GetUID()
+            {
+                return String.Format("{0:X2}{1:X2}{2:X2}{3:X2}",
+                    m_tagData[3], m_tagData[2], m_tagData[1], m_tagData[0]);
+            }
+
+            /// <summary>
             /// 实现父类的GetID64属性
             /// </summary>
             /// <returns>如果是ID64格式，返回ID64对象</returns>
@@ -1397,7 +1407,7 @@ namespace DeviceSDK
 
             // The count is rebuilt from the first four reply bytes. The reply is assumed to hold
             // at least 4 bytes, because no length check is made here.
-            return oRes.Params[0] + (oRes.Params[1] << 8) + (oRes.Params[2] << 16) + (oRes.Params[3] << 16);
+            return oRes.Params[0] + (oRes.Params[1] << 8) + (oRes.Params[2] << 16) + (oRes.Params[3] << 24);
         }
         /// <summary>
         /// 获取任务中的标签记录信息
@@ -1424,8 +1434,8 @@ namespace DeviceSDK
 
             // Bytes 0-3 of the reply give the first record index and bytes 4-7 the last; both ends
             // are inclusive. The reply must hold at least 8 bytes.
-            sof = oRes.Params[0] + (oRes.Params[1] << 8) + (oRes.Params[2] << 16) + (oRes.Params[3] << 16);
-            eof = oRes.Params[4] + (oRes.Params[5] << 8) + (oRes.Params[6] << 16) + (oRes.Params[7] << 16);
+            sof = oRes.Params[0] + (oRes.Params[1] << 8) + (oRes.Params[2] << 16) + (oRes.Params[3] << 24);
+            eof = oRes.Params[4] + (oRes.Params[5] << 8) + (oRes.Params[6] << 16) + (oRes.Params[7] << 24);
         }
         #endregion
     };

@@ -4,6 +4,11 @@ namespace DeviceSDK
 {
     public class Command
     {
+        /// <summary>
+        /// 响应错误码：成功
+        /// </summary>
+        public const int CMDERR_OK = 0;
+
         //包参数部分
         private byte m_cla;
         private byte m_ins;

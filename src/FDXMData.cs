@@ -142,8 +142,8 @@ namespace DeviceSDK
 
         public byte[] Data { get { return m_data; } }
 
-        private static SimpleDES _desKey1 = null;
-        private static SimpleDES _desKey2 = null;
+        private static DesKey _desKey1 = null;
+        private static DesKey _desKey2 = null;
 
         static FDXMData()
         {
@@ -152,18 +152,18 @@ namespace DeviceSDK
                 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
             };
 
-            _desKey1 = new SimpleDES();
+            _desKey1 = new DesKey();
 
-            _desKey1.LoadKey(Key1, 0);
+            _desKey1.Load(Key1);
 
 
             byte[] Key2 = new byte[]{
                 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
             };
 
-            _desKey2 = new SimpleDES();
+            _desKey2 = new DesKey();
 
-            _desKey2.LoadKey(Key2, 0);
+            _desKey2.Load(Key2);
         }
 
         public FDXMData()
@@ -256,11 +256,11 @@ namespace DeviceSDK
                 {
                     // If the key selector is neither 1 nor 2, plainData stays all zero and zeros
                     // are sent in place of the data.
-                    _desKey1.Encrypt(m_data, 0, plainData, 0);
+                    Array.Copy(_desKey1.Encrypt(m_data), plainData, 8);
                 }
                 else if (m_trailer[2] == 0x02)
                 {
-                    _desKey2.Encrypt(m_data, 0, plainData, 0);
+                    Array.Copy(_desKey2.Encrypt(m_data), plainData, 8);
                 }
             }
             else
@@ -318,16 +318,20 @@ namespace DeviceSDK
                 {
                     if (bytRaw[10] == 0x01)
                     {
-                        _desKey1.Decrypt(bytRaw, 0, oData.m_data, 0);
+                        Array.Copy(_desKey1.Decrypt(bytRaw), oData.m_data, 8);
                     }
                     else if (bytRaw[10] == 0x02)
                     {
-                        _desKey2.Decrypt(bytRaw, 0, oData.m_data, 0);
+                        Array.Copy(_desKey2.Decrypt(bytRaw), oData.m_data, 8);
                     }
                     else
                     {
                         return null;
                     }
+                }
+                else
+                {
+                    Array.Copy(bytRaw, 0, oData.m_data, 0, 8);
                 }
             }
             else

@@ -1132,10 +1132,10 @@ namespace DeviceSDK
                 oResponse.ParamsLen < 4)
                 throw new DeviceException(oResponse.ErrorCode);
 
-            // The fourth byte is scaled by 256*256 rather than 256^3. This expression is repeated
-            // in AddTask and EndTasks.
+            // The four reply bytes are little-endian. This expression is repeated in AddTask and
+            // EndTasks.
             return (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 + 
-                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256;
+                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
         }
 
         /// <summary>
@@ -1298,7 +1298,7 @@ namespace DeviceSDK
                 throw new DeviceException(oResponse.ErrorCode);
 
             return  (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 +
-                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256;
+                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
         }
 
         /// <summary>
@@ -1316,7 +1316,7 @@ namespace DeviceSDK
                 throw new DeviceException(oResponse.ErrorCode);
 
             return (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 +
-                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256;
+                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
         }
         #endregion
 

@@ -7,7 +7,7 @@ namespace DeviceSDK
     /// <summary>
     /// USB串口实现
     /// </summary>
-    public partial class SerialPort : IPacketPort
+    public partial class SerialPort : IPacketPort, IBytePort
     {
         /// <summary>
         /// The closed state is the invalid handle value. IsOpen, Close and the Timeout setter all
