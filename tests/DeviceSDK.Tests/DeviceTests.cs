@@ -172,7 +172,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void SerialPortRefusesBadNamesAndTimesOut()
+    public void SerialPortRefusesBadNamesTimesOutAndClears()
     {
         Reader.Use(null);
         Assert.False(new SerialPort("LPT1").Open());
@@ -185,6 +185,11 @@ public class DeviceTests
         DateTime oStart = DateTime.Now;
         Assert.Equal(DeviceErrors.READ_TIMEOUT, Assert.Throws<DeviceException>(() => oPort.ResvRawPacket()).ErrorCode);
         Assert.True(DateTime.Now - oStart >= TimeSpan.FromMilliseconds(190));
+
+        // Clear drops a reply that was not read.
+        oPort.SendDataPacket(new Command(0x41, 0x01, 0).ToDataPackets(55, 0)[0]);
+        oPort.Clear();
+        Assert.Equal(DeviceErrors.READ_TIMEOUT, Assert.Throws<DeviceException>(() => oPort.ResvRawPacket()).ErrorCode);
         oPort.Close();
         Assert.False(oPort.IsOpen);
     }

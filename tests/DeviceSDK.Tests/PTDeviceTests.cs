@@ -113,5 +113,17 @@ public class PTDeviceTests
             oDev.StartTasks();
             Assert.Equal(0, oDev.AddTask("HID-TASK", 1, "Over a feature report"));
         }
+
+        // A command and a reply of two feature reports each.
+        Reader.Use(null, null, "0011223344556677:1234");
+        using (ZigBeeDevice oDev = Reader.Open(new ZigBeeDevice("hid", 0)))
+        {
+            byte[] oData = new byte[71], oReply;
+            short nReplyLen;
+            oData[70] = 0x7E;
+            oDev.Send_Radio_Unicast(0x1234, 6, 1, 2, 0x21, oData, 71, out oReply, out nReplyLen);
+            Assert.Equal(77, nReplyLen);
+            Assert.Equal(0x7E, oReply[75]);
+        }
     }
 }
