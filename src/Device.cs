@@ -116,6 +116,9 @@ namespace DeviceSDK
         /// <returns>响应</returns>
         public virtual Response ExecuteCmd(Command oCmd)
         {
+            // MaxPacketSize is only known once the port is open.
+            if (!m_oPort.IsOpen)
+                throw new DeviceException(DeviceErrors.PORT_NOT_OPEN);
             // The payload leaves room for the 4-byte header and the CRC, so one HID packet fills
             // one feature report exactly.
             RawPacket[] oPackets = oCmd.ToDataPackets((short)(m_oPort.MaxPacketSize - 5), m_nFrameId);

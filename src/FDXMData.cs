@@ -358,9 +358,9 @@ namespace DeviceSDK
             int LeadCount = 0;
             int k;
 
-            // The scan wraps 9 bits past the end so a header that straddles the end of the
+            // The scan wraps 10 bits past the end so a header that straddles the end of the
             // captured ring can still be found.
-            for (j = 0; j < oBits.Length + 9; j++)
+            for (j = 0; j < oBits.Length + 10; j++)
             {
                 if (oBits[j % oBits.Length])
                 {

@@ -446,7 +446,7 @@ namespace DeviceSDK
         public bool ChangeFDXB(ISO11784 oIsoData)
         {
             // The FDX-B image is 16 bytes and fills block 1 exactly.
-            byte[] wMem = Assistant.ToBytes(oIsoData.CreateFDXB(), 0, 16, false);
+            byte[] wMem = Assistant.ToBytes(oIsoData.CreateFDXB(), 0, 16, true);
             byte[] rMem = new byte[16];
 
             // Read block 1
@@ -487,7 +487,7 @@ namespace DeviceSDK
         public bool ChangeFDXM(FDXMData oFDXMData)
         {
             // Same flow as ChangeFDXB with the FDX-M image in block 1.
-            byte[] wMem = Assistant.ToBytes(oFDXMData.CreateFDXM(), 0, 16, false);
+            byte[] wMem = Assistant.ToBytes(oFDXMData.CreateFDXM(), 0, 16, true);
             byte[] rMem = new byte[16];
 
             // Read block 1
@@ -526,7 +526,7 @@ namespace DeviceSDK
         /// <returns>return true when apart card is right, otherwise return false.</returns>
         public bool CheckFDXB(ISO11784 oIsoData, bool bConfig)
         {
-            byte[] wMem = Assistant.ToBytes(oIsoData.CreateFDXB(), 0, 16, false);
+            byte[] wMem = Assistant.ToBytes(oIsoData.CreateFDXB(), 0, 16, true);
             byte[] rMem = new byte[16];
 
             // read block 1
@@ -571,7 +571,7 @@ namespace DeviceSDK
         /// <returns>return true when apart card is right, otherwise return false.</returns>
         public bool CheckFDXM(FDXMData oFDXMData, bool bConfig)
         {
-            byte[] wMem = Assistant.ToBytes(oFDXMData.CreateFDXM(), 0, 16, false);
+            byte[] wMem = Assistant.ToBytes(oFDXMData.CreateFDXM(), 0, 16, true);
             byte[] rMem = new byte[16];
 
             // read block 1
@@ -763,8 +763,8 @@ namespace DeviceSDK
         /// <returns>return true when success, otherwise return false.</returns>
         public bool ChangeId64(ID64 oId64)
         {
-            // The 8-byte ID image fills pages 4 and 5; the last argument to ToBytes differs from
-            // the block formats.
+            // The 8-byte ID image fills pages 4 and 5, written highest bit first like the block
+            // formats.
             byte[] wMem = Assistant.ToBytes(oId64.CreateFDX(), 0, 8, true);
             byte[] rMem = new byte[8];
 

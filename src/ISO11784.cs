@@ -64,7 +64,7 @@ namespace DeviceSDK
             // FDXMData.ParseFDXM does.
             int nIndex = -1;
             int nZeros = 0;
-            for (int j = 0; j < oBits.Length + 9 && nIndex < 0; j++)
+            for (int j = 0; j < oBits.Length + 10 && nIndex < 0; j++)
             {
                 if (!oBits[j % oBits.Length])
                     nZeros++;

@@ -138,7 +138,10 @@ namespace DeviceSDK
             m_OwnerUI = null;
             if (m_MonitorThread != null)
             {
+                // The thread is forgotten only once it has ended, so its last read takes no
+                // byte of the next command's reply.
                 m_MonitorThread.Abort();
+                m_MonitorThread.Join();
                 m_MonitorThread = null;
             }
         }

@@ -637,13 +637,13 @@ namespace DeviceSDK
             public BarcoardRecord(System.DateTime scanTime, byte[] scanData)
                 : base(scanTime, scanData)
             {
+                len = m_oRaws[5];
             }
 
             public BarcoardRecord(byte[] oRaws)
                 : base(oRaws)
             {
-                // The length is captured only from raw data. A record made with the time-and-data
-                // constructor keeps len at 0, so its barcode is empty.
+                // Byte 5 holds the barcode length.
                 len = oRaws[5];
             }
             public override RecordType ScanType

@@ -58,8 +58,8 @@ namespace DeviceSDK
         /// <param name="strParams">端口其他参数</param>
         public SerialPort(string strPortName, string strParams)
         {
-            if ((strPortName.ToUpper().Substring(0, 3) != "COM") &&
-                (strPortName.ToUpper().Substring(0, 7) != @"\\.\COM"))
+            if (!strPortName.ToUpper().StartsWith("COM") &&
+                !strPortName.ToUpper().StartsWith(@"\\.\COM"))
                 throw new DeviceException(DeviceErrors.INVALID_PORT_PARAMS);
 
             if (strPortName.Length <= 3)

@@ -7,6 +7,17 @@ using Xunit;
 
 public class CodecTests
 {
+    /// <summary>
+    /// The stream one bit on around its ring, so that the header's one bit stands at index 9.
+    /// </summary>
+    static BitArray Rotated(BitArray oBits)
+    {
+        BitArray oRotated = new BitArray(oBits.Length);
+        for (int i = 0; i < oBits.Length; i++)
+            oRotated[i] = oBits[(i + 1) % oBits.Length];
+        return oRotated;
+    }
+
     [Fact]
     public void DesKeyEncryptsTheStandardVectorAndDecryptsItBack()
     {
@@ -29,6 +40,7 @@ public class CodecTests
         Assert.Equal(oCode.AID, oBack.AID);
         Assert.Equal(oCode.Trailer, oBack.Trailer);
         Assert.Equal("999123456789012", oBack.ToString());
+        Assert.Equal(oCode.AID, ISO11784.ParseFDXB(Rotated(oBits)).AID);
 
         oBits[20] = !oBits[20];
         Assert.Null(ISO11784.ParseFDXB(oBits));
@@ -56,6 +68,7 @@ public class CodecTests
     {
         FDXMData oDecimal = FDXMData.ParseFDXM(new FDXMData("CHN", 123456789012UL, null).CreateFDXM(), false);
         Assert.Equal("CHN123456789012", oDecimal.ToString());
+        Assert.Equal("CHN123456789012", FDXMData.ParseFDXM(Rotated(new FDXMData("CHN", 123456789012UL, null).CreateFDXM()), false).ToString());
 
         FDXMData oHex = new FDXMData("FR", "0A0B0C0D0E", new byte[] { FDXMData.HEXMODE, 0, 1 });
         Assert.Equal("FR0A0B0C0D0E", FDXMData.ParseFDXM(oHex.CreateFDXM(), false).ToString());

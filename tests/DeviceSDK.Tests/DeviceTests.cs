@@ -109,6 +109,11 @@ public class DeviceTests
             Assert.True(oTag.FormatFDXB(oAid, true, true));
             Assert.True(oTag.CheckFDXB(oAid, true));
 
+            // The formatted card reads back as a record: UID, page 1, then block 1.
+            byte[] oMemory = new byte[24];
+            Assert.True(oTag.ReadPage(0, oMemory, 0) && oTag.ReadPage(1, oMemory, 4) && oTag.ReadBlock(1, oMemory, 8));
+            Assert.Equal("250000001234567", PTDevice.ScanRecord.ParseTTF("HITAGS=" + Assistant.ToHexString(oMemory, 0, 24)).GetAID().ToString());
+
             byte[] oPage = new byte[4];
             Assert.False(oTag.WritePage(5, oPage, 0));
             Assert.NotEqual(0, oTag.ErrorCode);
@@ -176,6 +181,7 @@ public class DeviceTests
     {
         Reader.Use(null);
         Assert.False(new SerialPort("LPT1").Open());
+        Assert.Equal(DeviceErrors.INVALID_PORT_PARAMS, Assert.Throws<DeviceException>(() => new SerialPort("LPT1", "BAUD=9600")).ErrorCode);
         Assert.Equal(DeviceErrors.INVALID_PORT_PARAMS, Assert.Throws<DeviceException>(() => new SerialPort("COM1", "TIMEOUT=10")).ErrorCode);
         Assert.Equal(DeviceErrors.PORT_NOT_OPEN, Assert.Throws<DeviceException>(() => new SerialPort("COM1").ReadByte()).ErrorCode);
 

@@ -21,6 +21,8 @@ public class MonitorUiTests
                 oDev.TTFMonitor.RecordNotify += (oSrc, oRecord) =>
                 {
                     nRecordThread = Thread.CurrentThread.ManagedThreadId;
+                    // The monitor thread waits in Invoke for this handler; Stop must not wait on it.
+                    oDev.TTFMonitor.Stop();
                     oForm.Close();
                 };
                 oForm.Shown += (oSender, oArgs) => oDev.TTFMonitor.Start(oForm);

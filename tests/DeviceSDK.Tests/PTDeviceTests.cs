@@ -84,8 +84,6 @@ public class PTDeviceTests
             CountdownEvent oDone = new CountdownEvent(2);
             oDev.TTFMonitor.TextNotify += (oSrc, strLine) => oLines.Add(strLine);
             oDev.TTFMonitor.RecordNotify += (oSrc, oRecord) => { oRecords.Add(oRecord); oDone.Signal(); };
-            // A short read timeout lets the stopped monitor's last read end before the next command.
-            ((SerialPort)oDev.Port).Timeout = 50;
             oDev.TTFMonitor.Start();
 
             Assert.True(oDone.Wait(5000));
@@ -93,9 +91,10 @@ public class PTDeviceTests
             Assert.Equal("999123456789012", oRecords[1].GetAID().ToString());
             Assert.Equal(524, Assert.Throws<DeviceException>(() => oDev.GetRecordCount()).ErrorCode);
 
+            // The stopped monitor's read must not take a byte of the replies that follow at once.
             oDev.TTFMonitor.Stop();
-            Thread.Sleep(300);
-            Assert.Equal(2, oDev.GetRecordCount());
+            for (int i = 0; i < 2000; i++)
+                Assert.Equal(2, oDev.GetRecordCount());
         }
     }
 
@@ -105,6 +104,7 @@ public class PTDeviceTests
         Reader.Use(Reader.TAGS);
         Assert.NotNull(HIDPort.FindTheHID(0));
         Assert.False(new HIDPort("USB1", null).Open());
+        Assert.Equal(DeviceErrors.PORT_NOT_OPEN, Assert.Throws<DeviceException>(() => new PTDevice(new HIDPort("USB", null)).GetRecordCount()).ErrorCode);
         using (PTDevice oDev = Reader.Open(new PTDevice("USB", null)))
         {
             Assert.Null(oDev.TTFMonitor);

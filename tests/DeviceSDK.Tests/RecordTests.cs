@@ -52,6 +52,7 @@ public class RecordTests
         Assert.Equal(oTime, oTask.ScanTime);
         Assert.Equal(oTask.RawData, PTDevice.ScanRecord.BuildRecord(oTask.RawData).RawData);
         Assert.Equal("4711", PTDevice.ScanRecord.BuildRecord(PTDevice.ScanRecord.RecordType.RT_BARCOARD, oTime, Encoding.ASCII.GetBytes("4711")).GetBarcoard());
+        Assert.Equal("4006381333931", new PTDevice.BarcoardRecord(oTime, Encoding.ASCII.GetBytes("4006381333931")).GetBarcoard());
 
         FDXMData oFdxm = new FDXMData("CHN", 77UL, null);
         byte[] oPlain = new byte[11];
