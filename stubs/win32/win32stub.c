@@ -258,17 +258,21 @@ static int execute(Reader *r, uint8_t *o, int *olen)
             for (n = 0; n < r->ntask && memcmp(r->task[n].id, p, 16); n++)
                 ;
             if (n == r->ntask && n < 64)
-            {
                 add_task(r, p, 0, NULL);
-                add_record(r, 0xFF, p, 16);
-            }
+            else if (!r->bt)
+                return 0;
+            /* the BT handheld adds a task record at every call, the PT scanner once a name */
+            add_record(r, 0xFF, p, 16);
             return 0;
         case 0x0A:
             memcpy(o, r->cur, 16);
             *olen = 16;
             return 0;
         case 0x0D:
-            put32(o, r->ntask);
+            /* the BT handheld counts the task records it holds */
+            for (int i = n = 0; r->bt && i < r->nrec; i++)
+                n += r->rec[i][4] == 0xFF;
+            put32(o, r->bt ? n : r->ntask);
             *olen = 4;
             return 0;
         case 0x0E:
@@ -661,7 +665,7 @@ int ReadFile(intptr_t h, uint8_t *buf, uint32_t n, uint32_t *nread, void *ovl)
         {
             char line[200];
             int k = sprintf(line, ":%s=", r->tagType[i]);
-            for (int j = 0; j < r->tagLen[i]; j++)
+            for (int j = 0; j < r->tagLen[i] && j < 26; j++)   /* as the stored record */
                 k += sprintf(line + k, "%02X", r->tagData[i][j]);
             line[k++] = '\r';
             put(r, (uint8_t *)line, k);

@@ -9,25 +9,29 @@ public class DeviceTests
     [Fact]
     public void BTHandPosReadsRecordsAndTaskInfo()
     {
-        Reader.Use("ID64=123456789A;FDXB=141A99BEDCF90080123400", "BT");
+        Reader.Use("TASK=4C4F542D30;ID64=123456789A;FDXB=141A99BEDCF90080123400", "BT");
         using (BTHandPos oDev = Reader.Open(new BTHandPos("COM2", 115200)))
         {
             oDev.CreateTask("LOT-1");
             oDev.SetBeepMode(1);
             Assert.Equal(1, oDev.GetBeepMode());
             Assert.Equal("LOT-1", oDev.GetTaskId());
-            Assert.Equal(1, oDev.GetTaskCount());
-            Assert.Equal(3, oDev.GetRecordCount());
-            Assert.StartsWith("FDX-B=999123456789012,TIME=", oDev.GetRecord(1).ToString());
-            Assert.Equal("LOT-1", ((BTHandPos.TaskRecord)oDev.GetRecord(2)).GetTaskId());
+            oDev.InsertEmptyRecord();
+            Assert.Equal(3, oDev.GetTaskCount());
+            Assert.Equal(5, oDev.GetRecordCount());
+            Assert.StartsWith("FDX-B=999123456789012,TIME=", oDev.GetRecord(2).ToString());
+            Assert.Equal("LOT-1", ((BTHandPos.TaskRecord)oDev.GetRecord(3)).GetTaskId());
 
             int nFirst, nLast;
             oDev.GetTaskInfo(1, out nFirst, out nLast);
-            Assert.Equal(new[] { 2, 2 }, new[] { nFirst, nLast });
-            Assert.Throws<DeviceException>(() => oDev.GetTaskInfo(2, out nFirst, out nLast));
+            Assert.Equal(new[] { 0, 2 }, new[] { nFirst, nLast });
+            oDev.GetTaskInfo(3, out nFirst, out nLast);
+            Assert.Equal(new[] { 4, 4 }, new[] { nFirst, nLast });
+            Assert.Throws<DeviceException>(() => oDev.GetTaskInfo(4, out nFirst, out nLast));
 
             oDev.ClearRecords(0);
             Assert.Equal(0, oDev.GetRecordCount());
+            Assert.Equal(0, oDev.GetTaskCount());
         }
     }
 

@@ -76,25 +76,27 @@ public class PTDeviceTests
     [Fact]
     public void MonitorRaisesTextAndRecordsAndCommandsWaitForIt()
     {
-        Reader.Use("ID64=123456789A;FDXB=141A99BEDCF90080123400");
+        // A Hitag S memory longer than a record holds comes as the 26 bytes of its record.
+        string strHitag = "HITAGS=" + new string('A', 128);
+        Reader.Use("ID64=123456789A;FDXB=141A99BEDCF90080123400;" + strHitag);
         using (PTDevice oDev = Reader.Open(new PTDevice(new SerialPort("COM1"))))
         {
             List<string> oLines = new List<string>();
             List<PTDevice.ScanRecord> oRecords = new List<PTDevice.ScanRecord>();
-            CountdownEvent oDone = new CountdownEvent(2);
+            CountdownEvent oDone = new CountdownEvent(3);
             oDev.TTFMonitor.TextNotify += (oSrc, strLine) => oLines.Add(strLine);
             oDev.TTFMonitor.RecordNotify += (oSrc, oRecord) => { oRecords.Add(oRecord); oDone.Signal(); };
             oDev.TTFMonitor.Start();
 
             Assert.True(oDone.Wait(5000));
-            Assert.Equal(new[] { "ID64=123456789A", "FDXB=141A99BEDCF90080123400" }, oLines);
+            Assert.Equal(new[] { "ID64=123456789A", "FDXB=141A99BEDCF90080123400", strHitag.Substring(0, 7 + 52) }, oLines);
             Assert.Equal("999123456789012", oRecords[1].GetAID().ToString());
             Assert.Equal(524, Assert.Throws<DeviceException>(() => oDev.GetRecordCount()).ErrorCode);
 
             // The stopped monitor's read must not take a byte of the replies that follow at once.
             oDev.TTFMonitor.Stop();
             for (int i = 0; i < 2000; i++)
-                Assert.Equal(2, oDev.GetRecordCount());
+                Assert.Equal(3, oDev.GetRecordCount());
         }
     }
 
