@@ -230,11 +230,11 @@ namespace DeviceSDK
               // In decimal mode the number is zero-padded to 12 digits after the country, for
               // example a country of 3 characters and 42 give the country text followed by
               // 000000000042.
-              return String.Format(Country + "{0:d12}", DigitCode);
+              return String.Format("{0}{1:d12}", Country, DigitCode);
             }
             else
             {
-                return String.Format(Country + HexCode);
+                return String.Format("{0}{1}", Country, HexCode);
             }
         }
 

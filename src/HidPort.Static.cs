@@ -93,8 +93,8 @@ namespace DeviceSDK
                 oDetail = new Win32SDK.DeviceInterfaceDetailData();
                 // The first call only reports the needed size in nSize and is expected to fail.
                 // Size here is the fixed header size the API checks, not the buffer size from
-                // nSize.
-                oDetail.Size = 5;	//5 bytes
+                // nSize: 8 in a 64-bit process, 5 in a 32-bit one.
+                oDetail.Size = IntPtr.Size == 8 ? 8 : 5;
 
                 if (Win32SDK.SetupDiGetDeviceInterfaceDetail(hInfoSet, ref oInterface, ref oDetail, nSize, ref nSize, IntPtr.Zero))
                 {

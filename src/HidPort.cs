@@ -276,7 +276,7 @@ namespace DeviceSDK
             oPacket[0] = nReportId;
 
             if (!Win32SDK.HidD_GetFeature(m_hPort, oPacket, (uint)m_Capabilities.FeatureReportByteLength))
-                throw new DeviceException(DeviceErrors.PACKET_SEND_ERROR);
+                throw new DeviceException(DeviceException.ERRCODE_COMM_RESV);
 
             return oPacket;
         }

@@ -192,6 +192,8 @@ namespace DeviceSDK
             public static ScanRecord ParseTTF(string strTTF)
             {
                 string[] strPairs = strTTF.Split('=');
+                if (strPairs.Length < 2)
+                    return null;
                 string strType = strPairs[0].Trim().ToUpper();
                 byte[] oTagData = Assistant.HexToBytes(strPairs[1]);
 
@@ -913,9 +915,9 @@ namespace DeviceSDK
             if (oResponse.ErrorCode != Command.CMDERR_OK)
                 throw new DeviceException(oResponse.ErrorCode);
 
-            // Only the low 2 of the 4 reply bytes are used, so the count returned is at most
-            // 65535.
-            return (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256;
+            // The four reply bytes are little-endian.
+            return (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 +
+                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
         }
 
         /// <summary>
@@ -1441,9 +1443,8 @@ namespace DeviceSDK
                                 // so a handler for both sees the raw text first.
                                 TextNotifyRaise(this, strRecv.ToString());
 
-                                // ParseTTF expects "TYPE=HEX". A line with no '=' makes
-                                // strPairs[1] throw IndexOutOfRangeException inside the monitor
-                                // loop.
+                                // ParseTTF expects "TYPE=HEX". A line with no '=' gives null
+                                // and raises the text event alone.
                                 oTagData = ScanRecord.ParseTTF(strRecv.ToString());
                                 if (oTagData != null)
                                     RecordNotifyRaise(this, oTagData);

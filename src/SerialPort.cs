@@ -177,6 +177,8 @@ namespace DeviceSDK
         /// </summary>
         public bool Open()
         {
+            // Closing first lets Open be called again without leaking the earlier handle.
+            Close();
             // Share mode 0 opens the port for exclusive use, so a second open of the same port
             // fails and returns false.
             m_hPort = Win32SDK.CreateFile(m_strPort,
@@ -203,7 +205,11 @@ namespace DeviceSDK
             oDcb.StopBits = Win32SDK.ONESTOPBIT;
             oDcb.XoffChar = 0;
             oDcb.XonChar = 0;
-            Win32SDK.SetCommState(m_hPort, ref oDcb);
+            if (!Win32SDK.SetCommState(m_hPort, ref oDcb))
+            {
+                Close();
+                return false;
+            }
 
             // Open always resets the timeout to 2000 ms and the address to all 0xff, overwriting
             // values set before, including by constructors. Set them after Open.

@@ -126,7 +126,7 @@ namespace DeviceSDK
         /// <param name="dat_len">网络参数长度</param>
         public void SetSystemParms(Byte[] networkparms, Byte dat_len)
         {
-            Command oCmd = new Command(CLA_ZIGBEE, INS_SET_SYSPARMS, (Int16)(dat_len + 1));
+            Command oCmd = new Command(CLA_ZIGBEE, INS_SET_SYSPARMS, (Int16)dat_len);
             // Only the first dat_len bytes of networkparms are sent, so the array must hold at
             // least that many.
             for (int i = 0; i < dat_len; i++)

@@ -158,7 +158,7 @@ static void add_record(Reader *r, uint8_t type, const uint8_t *d, int len)
 static int find_tag(Reader *r, const char *type)
 {
     for (int i = 0; i < r->ntag; i++)
-        if (!strcmp(r->tagType[i], type))
+        if (!strcmp(r->tagType[i], type) && r->tagLen[i] >= 0)
             return i;
     return -1;
 }
@@ -498,7 +498,7 @@ static int execute(Reader *r, uint8_t *o, int *olen)
             r->nem = 0;
             for (int i = 0; i < r->ntag && r->nem < 32; i++)
             {
-                if (strcmp(r->tagType[i], "EM4026"))
+                if (strcmp(r->tagType[i], "EM4026") || r->tagLen[i] < 0)
                     continue;
                 memset(r->em[r->nem], 0, 6);
                 memcpy(r->em[r->nem++], r->tagData[i], r->tagLen[i] < 6 ? r->tagLen[i] : 6);
@@ -587,6 +587,8 @@ static void open_reader(Reader *r, int hid)
             r->tagLen[r->ntag] = hex(s + 1, r->tagData[r->ntag], 64);
             r->ntag++;
         }
+        else if (k)
+            r->tagLen[r->ntag++] = -1;   /* a text line with no '=', sent live only */
         s = strchr(s, ';');
     }
     for (int i = 0; i < r->ntag; i++)
@@ -595,7 +597,8 @@ static void open_reader(Reader *r, int hid)
         for (int k = 0; k < (int)sizeof(codes); k++)
             if (!strcmp(r->tagType[i], types[k]))
                 code = codes[k];
-        add_record(r, code, r->tagData[i], r->tagLen[i]);
+        if (r->tagLen[i] >= 0)
+            add_record(r, code, r->tagData[i], r->tagLen[i]);
     }
     int t = find_tag(r, "HITAGS");
     if (t >= 0)
@@ -664,7 +667,7 @@ int ReadFile(intptr_t h, uint8_t *buf, uint32_t n, uint32_t *nread, void *ovl)
         for (int i = 0; i < r->ntag; i++)
         {
             char line[200];
-            int k = sprintf(line, ":%s=", r->tagType[i]);
+            int k = sprintf(line, r->tagLen[i] < 0 ? ":%s" : ":%s=", r->tagType[i]);
             for (int j = 0; j < r->tagLen[i] && j < 26; j++)   /* as the stored record */
                 k += sprintf(line + k, "%02X", r->tagData[i][j]);
             line[k++] = '\r';
@@ -769,6 +772,8 @@ int SetupDiGetDeviceInterfaceDetailA(intptr_t set, void *data, uint8_t *detail, 
         *needed = 4 + sizeof(HID_PATH);
         return 0;
     }
+    if (*(uint32_t *)detail != (sizeof(void *) == 8 ? 8 : 5))   /* the fixed header size */
+        return 0;
     memcpy(detail + 4, HID_PATH, sizeof(HID_PATH));
     return 1;
 }

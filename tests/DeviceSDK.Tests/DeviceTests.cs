@@ -68,6 +68,7 @@ public class DeviceTests
             oSet[59] = 0x5A;
             oDev.SetSystemParms(oSet, 60);
             oDev.GetSystemParms(out oParams, out nLen);
+            Assert.Equal(60, nLen);
             Assert.Equal(0x5A, oParams[59]);
             oDev.GetCurrentSystemParms(out oParams, out nLen);
             Assert.Equal(0xA5, oParams[0]);

@@ -76,9 +76,10 @@ public class PTDeviceTests
     [Fact]
     public void MonitorRaisesTextAndRecordsAndCommandsWaitForIt()
     {
-        // A Hitag S memory longer than a record holds comes as the 26 bytes of its record.
+        // A Hitag S memory longer than a record holds comes as the 26 bytes of its record; a line
+        // with no '=' is text alone.
         string strHitag = "HITAGS=" + new string('A', 128);
-        Reader.Use("ID64=123456789A;FDXB=141A99BEDCF90080123400;" + strHitag);
+        Reader.Use("ID64=123456789A;FDXB=141A99BEDCF90080123400;LOW BATTERY;" + strHitag);
         using (PTDevice oDev = Reader.Open(new PTDevice(new SerialPort("COM1"))))
         {
             List<string> oLines = new List<string>();
@@ -89,7 +90,7 @@ public class PTDeviceTests
             oDev.TTFMonitor.Start();
 
             Assert.True(oDone.Wait(5000));
-            Assert.Equal(new[] { "ID64=123456789A", "FDXB=141A99BEDCF90080123400", strHitag.Substring(0, 7 + 52) }, oLines);
+            Assert.Equal(new[] { "ID64=123456789A", "FDXB=141A99BEDCF90080123400", "LOW BATTERY", strHitag.Substring(0, 7 + 52) }, oLines);
             Assert.Equal("999123456789012", oRecords[1].GetAID().ToString());
             Assert.Equal(524, Assert.Throws<DeviceException>(() => oDev.GetRecordCount()).ErrorCode);
 
