@@ -179,8 +179,8 @@ namespace DeviceSDK
         {
             // Closing first lets Open be called again without leaking the earlier handle.
             Close();
-            // Share mode 0 opens the port for exclusive use, so a second open of the same port
-            // fails and returns false.
+            // Share mode 0 opens the port for exclusive use, so opening a port that another
+            // instance holds fails and returns false.
             m_hPort = Win32SDK.CreateFile(m_strPort,
                 Win32SDK.GENERIC_READ | Win32SDK.GENERIC_WRITE,
                 0,
