@@ -100,9 +100,9 @@ namespace DeviceSDK
         {
             // While the monitor thread is alive it holds the port lock and reads every incoming
             // byte, so a command response would be taken by the monitor. Commands are therefore
-            // refused with error 0x020c until the monitor stops.
+            // refused with ERRCODE_COMM_THREAD until the monitor stops.
             if (m_oMonitor != null && m_oMonitor.IsAlive)
-                throw new DeviceException(0x020c);
+                throw new DeviceException(DeviceException.ERRCODE_COMM_THREAD);
             return base.ExecuteCmd(oCmd);
         }
 
@@ -1141,10 +1141,10 @@ namespace DeviceSDK
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
-            // A reply shorter than 4 bytes is rejected with error 0x211 before the device error
-            // code is checked.
+            // A reply shorter than 4 bytes is rejected with ERRCODE_PROTOCOL_RSP before the device
+            // error code is checked.
             if (oRes.ParamsLen < 4)
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             if (oRes.ErrorCode != 0)
             {
                 throw new DeviceException(oRes.ErrorCode);

@@ -96,7 +96,7 @@ namespace DeviceSDK
             if (oRsp.ErrorCode != 0) { throw new DeviceException(oRsp.ErrorCode); }
 
             // A success reply with no count byte is raised as ERRCODE_PROTOCOL_RSP.
-            if (oRsp.ParamsLen<1) { throw new DeviceException(0x211);}
+            if (oRsp.ParamsLen<1) { throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);}
 
             return oRsp.Params[0];
         }
@@ -121,7 +121,7 @@ namespace DeviceSDK
             if (oRsp.ErrorCode != 0) { throw new DeviceException(oRsp.ErrorCode); }
 
             // Only the first 6 bytes of the reply are returned; any extra bytes are dropped.
-            if (oRsp.ParamsLen < 6) { throw new DeviceException(0x211); }
+            if (oRsp.ParamsLen < 6) { throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP); }
 
             byte[] oTag = new byte[6];
 

@@ -210,7 +210,7 @@ namespace DeviceSDK
             // A good reply must carry at least 8 bytes: 4 of UID followed by 4 of config data.
             if (oResponse.ParamsLen < 8)
             {
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             }
 
             m_uid = new byte[4];
@@ -246,7 +246,7 @@ namespace DeviceSDK
             // throws.
             if (oResponse.ParamsLen < 4)
             {
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             }
             Array.Copy(oResponse.Params, 0, DataBuff, nIndex, 4);
 
@@ -305,7 +305,7 @@ namespace DeviceSDK
             // 16 bytes from nIndex.
             if (oResponse.ParamsLen < 16)
             {
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             }
             Array.Copy(oResponse.Params, 0, DataBuff, nIndex, 16);
             return true;
@@ -408,9 +408,9 @@ namespace DeviceSDK
             // check the LKP bit
             if ((DataBuff[1] & HTS_CONFIG_LOCK) != 0)
             {
-                // Once the lock bit is set the config can no longer change; 0x300 is also used for
-                // a failed verify.
-                this.m_iErrorCode = 0x300;
+                // Once the lock bit is set the config can no longer change; the same code is also
+                // used for a failed verify.
+                this.m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
                 return false;
             }
 
@@ -434,8 +434,8 @@ namespace DeviceSDK
                 return true;
             }
             // Read-back differs from what was written: the write did not take, reported with the
-            // same 0x300 code.
-            m_iErrorCode = 0x300;
+            // same code.
+            m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
             return false;
         }
 
@@ -473,7 +473,7 @@ namespace DeviceSDK
             // confirms the unchanged match.
             if (!Assistant.IsEqual(rMem, 0, wMem, 0, 16))
             {
-                m_iErrorCode = 0x300;
+                m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
                 return false;
             }
             return true;
@@ -512,7 +512,7 @@ namespace DeviceSDK
             // needed.
             if (!Assistant.IsEqual(rMem, 0, wMem, 0, 16))
             {
-                m_iErrorCode = 0x300;
+                m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
                 return false;
             }
             return true;
@@ -540,7 +540,7 @@ namespace DeviceSDK
             {
                 // A data mismatch sets 0x300, but a config mismatch below returns false without
                 // setting an error code.
-                m_iErrorCode = 0x300;
+                m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
                 return false;
             }
 
@@ -583,7 +583,7 @@ namespace DeviceSDK
             // check whether it match FDX-M
             if (!Assistant.IsEqual(rMem, 0, wMem, 0, 16))
             {
-                m_iErrorCode = 0x300;
+                m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
                 return false;
             }
 
@@ -789,7 +789,7 @@ namespace DeviceSDK
                 }
                 if (!Assistant.IsEqual(rMem, 0, wMem, 0, 4))
                 {
-                    m_iErrorCode = 0x300;
+                    m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
                     return false;
                 }
             }
@@ -808,7 +808,7 @@ namespace DeviceSDK
                 }
                 if (!Assistant.IsEqual(rMem, 4, wMem, 4, 4))
                 {
-                    m_iErrorCode = 0x300;
+                    m_iErrorCode = DeviceException.ERRCODE_LF_UNKNOWN;
                     return false;
                 }
             }

@@ -117,9 +117,9 @@ namespace DeviceSDK
         public override Response ExecuteCmd(Command oCmd)
         {
             // While the monitor thread is alive it holds the serial port, so any command is
-            // refused with error 524 instead of fighting over the port.
+            // refused with ERRCODE_COMM_THREAD instead of fighting over the port.
             if (m_oMonitor != null && m_oMonitor.IsAlive)
-                throw new DeviceException(524);
+                throw new DeviceException(DeviceException.ERRCODE_COMM_THREAD);
             return base.ExecuteCmd(oCmd);
         }
         #endregion
@@ -908,10 +908,10 @@ namespace DeviceSDK
         {
             Command oCmd = new Command(CLA_PTDEVICE, INS_GETRECORDCOUNT, 0);
             Response oResponse = ExecuteCmd(oCmd);
-            // The length is checked before the error code, so a short reply reports error 529 even
-            // when the device also returned an error.
+            // The length is checked before the error code, so a short reply reports
+            // ERRCODE_PROTOCOL_RSP even when the device also returned an error.
             if (oResponse.ParamsLen < 4)
-                throw new DeviceException(529);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             if (oResponse.ErrorCode != Command.CMDERR_OK)
                 throw new DeviceException(oResponse.ErrorCode);
 

@@ -89,7 +89,7 @@ namespace DeviceSDK
             // should read only the first 12.
             if (oResp.ParamsLen < 12)
             {
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             }
 
             return oResp.Params;
@@ -131,7 +131,7 @@ namespace DeviceSDK
             // them.
             if (oResp.ParamsLen < 18)
             {
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             }
             return Encoding.ASCII.GetString(oResp.Params);
         }
@@ -158,7 +158,7 @@ namespace DeviceSDK
             // A record is 16 bytes; the full Params array is returned as received.
             if (oResp.ParamsLen < 16)
             {
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             }
 
             return oResp.Params;
@@ -186,7 +186,7 @@ namespace DeviceSDK
             // array.
             if (oResp.ParamsLen < 8)
             {
-                throw new DeviceException(0x211);
+                throw new DeviceException(DeviceException.ERRCODE_PROTOCOL_RSP);
             }
 
             return oResp.Params;

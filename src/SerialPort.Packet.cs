@@ -160,7 +160,7 @@ namespace DeviceSDK
                 else if (nByte == 0x17)
                 {
                     if (nIndex == 0)//没有数据的结束标志
-                        throw new DeviceException(522);
+                        throw new DeviceException(DeviceException.ERRCODE_COMM_PACKET);
                     return new RawPacket(arrBytes, 4, nIndex);
                 }
                 else if (nByte == 0x1b)//如果读到转义符  进入下面的转义分支 
@@ -171,7 +171,7 @@ namespace DeviceSDK
                 {
                     // A frame holds at most 256 unescaped bytes.
                     if (nIndex >= 256)
-                        throw new DeviceException(522);
+                        throw new DeviceException(DeviceException.ERRCODE_COMM_PACKET);
 
                     if (nStatus == 0x42/*B*/)
                     {
@@ -186,7 +186,7 @@ namespace DeviceSDK
                     {
                         // Bytes that arrive before the first start byte are not skipped; they
                         // raise an error.
-                        throw new DeviceException(522);
+                        throw new DeviceException(DeviceException.ERRCODE_COMM_PACKET);
                     }
                     
                     nIndex++;

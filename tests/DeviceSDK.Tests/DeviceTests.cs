@@ -123,7 +123,7 @@ public class DeviceTests
             Assert.False(oTag.WritePage(5, oPage, 0));
             Assert.NotEqual(0, oTag.ErrorCode);
             Assert.False(oTag.WriteConfig(HitagS.HTS_CONFIG_TTF64));
-            Assert.Equal(0x300, oTag.ErrorCode);
+            Assert.Equal(DeviceException.ERRCODE_LF_UNKNOWN, oTag.ErrorCode);
             Assert.True(oTag.WritePage(8, new byte[] { 1, 2, 3, 4 }, 0));
             byte[] oBlock = new byte[16];
             Assert.True(oTag.ReadBlock(2, oBlock, 0));

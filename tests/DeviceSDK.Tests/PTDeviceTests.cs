@@ -92,7 +92,7 @@ public class PTDeviceTests
             Assert.True(oDone.Wait(5000));
             Assert.Equal(new[] { "ID64=123456789A", "FDXB=141A99BEDCF90080123400", "LOW BATTERY", strHitag.Substring(0, 7 + 52) }, oLines);
             Assert.Equal("999123456789012", oRecords[1].GetAID().ToString());
-            Assert.Equal(524, Assert.Throws<DeviceException>(() => oDev.GetRecordCount()).ErrorCode);
+            Assert.Equal(DeviceException.ERRCODE_COMM_THREAD, Assert.Throws<DeviceException>(() => oDev.GetRecordCount()).ErrorCode);
 
             // The stopped monitor's read must not take a byte of the replies that follow at once.
             oDev.TTFMonitor.Stop();
