@@ -136,7 +136,7 @@ namespace DeviceSDK
 
                 // The timestamp counts seconds from 2000-01-01 00:00, and a second is 10,000,000
                 // ticks. For example 86400 gives 2000-01-02 00:00 and 3600 gives 2000-01-01 01:00.
-                m_datetime = new DateTime(2000, 1, 1) + new TimeSpan(timestamp * 10000000L);
+                m_datetime = new DateTime(2000, 1, 1) + new TimeSpan(timestamp * TimeSpan.TicksPerSecond);
                 m_tagData = new byte[oRaws[5]];
                 Array.Copy(oRaws, 6, m_tagData, 0, oRaws[5]);
             }
@@ -790,7 +790,7 @@ namespace DeviceSDK
                 // Tag byte 5 masked with 0x7C selects the ID64 form when it equals 0x24 or 0x34.
                 // The 8 bytes from offset 8 are bit-reversed on a copy, so m_tagData is left
                 // unchanged.
-                if ((m_tagData[5] & 0x7C) == 0x24 || (m_tagData[5] & 0x7C) == 0x34)
+                if ((m_tagData[5] & HitagS.HTS_CONFIG_CODEMASK) == 0x24 || (m_tagData[5] & HitagS.HTS_CONFIG_CODEMASK) == 0x34)
                 {
                     byte[] oFDX = new byte[8];
                     Array.Copy(m_tagData, 8, oFDX, 0, 8);

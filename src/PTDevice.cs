@@ -740,7 +740,7 @@ namespace DeviceSDK
             {
                 // Bits 2-6 of tag byte 5 select the tag coding. The values 36 and 52 take the FDX
                 // path: 8 bytes starting at byte 8 are bit-reversed and then parsed.
-                if ((TagData[5] & 0x7C) == 36 || ((TagData[5] & 0x7C) == 52))  // is FDX tag
+                if ((TagData[5] & HitagS.HTS_CONFIG_CODEMASK) == 36 || ((TagData[5] & HitagS.HTS_CONFIG_CODEMASK) == 52))  // is FDX tag
                 {
                     byte[] oBits = new byte[8];
                     Array.Copy(TagData, 8, oBits, 0, 8);
@@ -757,7 +757,7 @@ namespace DeviceSDK
             public override FDXMData GetFDXM()
             {
                 // Masked value 8 takes the HDX path, which reads 16 bytes starting at tag byte 8.
-                if ((TagData[5] & 0x7C) == 8)  // is HDX tag
+                if ((TagData[5] & HitagS.HTS_CONFIG_CODEMASK) == 8)  // is HDX tag
                 {
                     byte[] oBits = new byte[16];
                     Array.Copy(TagData, 8, oBits, 0, 16);
