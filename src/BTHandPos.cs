@@ -972,67 +972,67 @@ namespace DeviceSDK
         /// <summary>
         /// Hand Pos 命令ID
         /// </summary>
-        internal const byte CLA_BTHNADPOS = (byte)0x41;
+        internal const byte CLA_BTHNADPOS = 0x41;
         /// <summary>
         /// 清除扫描记录
         /// </summary>
-        internal const byte INS_CLEARRECORD = (byte)0x00;
+        internal const byte INS_CLEARRECORD = 0x00;
         /// <summary>
         /// 获取扫描记录数量
         /// </summary>
-        internal const byte INS_GETRECORDCOUNT = (byte)0x01;
+        internal const byte INS_GETRECORDCOUNT = 0x01;
         /// <summary>
         /// 获取扫描记录明细
         /// </summary>
-        internal const byte INS_GETRECORD = (byte)0x02;
+        internal const byte INS_GETRECORD = 0x02;
         /// <summary>
         /// 获取自动关闭电源的分钟数
         /// </summary>
-        internal const byte INS_GETSHUTDELAY = (byte)0x03;
+        internal const byte INS_GETSHUTDELAY = 0x03;
         /// <summary>
         /// 设置自动关闭电源的分钟数
         /// </summary>
-        internal const byte INS_SETSHUTDELAY = (byte)0x04;
+        internal const byte INS_SETSHUTDELAY = 0x04;
         /// <summary>
         /// 获取标签扫描以及设备操作声音模式
         /// </summary>
-        internal const byte INS_GETBEEPMODE = (byte)0x05;
+        internal const byte INS_GETBEEPMODE = 0x05;
         /// <summary>
         /// 设置标签扫描以及设备操作声音模式
         /// </summary>
-        internal const byte INS_SETBEEPMODE = (byte)0x06;
+        internal const byte INS_SETBEEPMODE = 0x06;
         /// <summary>
         /// 获取标签扫描模式
         /// </summary>
-        internal const byte INS_GETSCANMODE = (byte)0x07;
+        internal const byte INS_GETSCANMODE = 0x07;
         /// <summary>
         /// 设置标签扫描模式
         /// </summary>
-        internal const byte INS_SETSCANMODE = (byte)0x08;
+        internal const byte INS_SETSCANMODE = 0x08;
         /// <summary>
         /// 创建任务
         /// </summary>
-        internal const byte INS_CREATETASK = (byte)0x09;
+        internal const byte INS_CREATETASK = 0x09;
         /// <summary>
         /// 获取任务Id
         /// </summary>
-        internal const byte INS_GETTASKID = (byte)0x0A;
+        internal const byte INS_GETTASKID = 0x0A;
         /// <summary>
         /// 获取任务模式
         /// </summary>
-        internal const byte INS_GETTASKMODE = (byte)0x0B;
+        internal const byte INS_GETTASKMODE = 0x0B;
         /// <summary>
         /// 设置任务模式
         /// </summary>
-        internal const byte INS_SETTASKMODE = (byte)0x0C;
+        internal const byte INS_SETTASKMODE = 0x0C;
         /// <summary>
         /// 获取任务数量
         /// </summary>
-        internal const byte INS_GETTASKCNT = (byte)0x0D;
+        internal const byte INS_GETTASKCNT = 0x0D;
         /// <summary>
         /// 获取任务详细信息
         /// </summary>
-        internal const byte INS_GETTASKINFO = (byte)0x0E;
+        internal const byte INS_GETTASKINFO = 0x0E;
         #endregion
 
         #region 类成员
@@ -1085,7 +1085,7 @@ namespace DeviceSDK
         public void ClearRecords(int iCount)
         {
             // Parameters are an 8-byte password followed by a 4-byte record count.
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_CLEARRECORD, 8 + sizeof(uint));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_CLEARRECORD, 8 + sizeof(uint));
             Response oRes;
 
             // Only the first 8 characters are sent, each cast to one byte, so a password shorter
@@ -1113,7 +1113,7 @@ namespace DeviceSDK
         /// <param name="iCount">内间记录数量，如果为0，表示清除全部</param>
         public void ClearRecords(string strPwd, int iCount)
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_CLEARRECORD, 8 + sizeof(uint));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_CLEARRECORD, 8 + sizeof(uint));
             Response oRes;
 
             // The given password must also hold at least 8 characters; only its first 8 are sent.
@@ -1137,7 +1137,7 @@ namespace DeviceSDK
         /// <returns>返回设备中记录数量</returns>
         public int GetRecordCount()
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETRECORDCOUNT, 0);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETRECORDCOUNT, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1152,7 +1152,7 @@ namespace DeviceSDK
 
             // Only the two low bytes are combined, little-endian. For example Params 10 27 gives
             // 0x2710 = 10000.
-            return oRes.Params[0] + (((int)oRes.Params[1]) << 8);
+            return oRes.Params[0] + (oRes.Params[1] << 8);
         }
         /// <summary>
         /// 获取定位记录的数据
@@ -1161,7 +1161,7 @@ namespace DeviceSDK
         /// <returns>返回索引记录对应的数据</returns>
         public ScanRecord GetRecord(int nIndex)
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETRECORD, sizeof(uint));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETRECORD, sizeof(uint));
             Response oRes;
 
             // The index is sent as 4 little-endian bytes. For example 0xFFFF becomes FF FF 00 00.
@@ -1178,7 +1178,7 @@ namespace DeviceSDK
 
             // The whole response parameter block is decoded as one raw record, in the layout
             // described in the ScanRecord constructor.
-            return ScanRecord.BuildRecord((byte[])oRes.Params);
+            return ScanRecord.BuildRecord(oRes.Params);
         }
         /// <summary>
         /// 获取自动关闭电源的延时数值(按分钟计算，0表示不关闭)
@@ -1186,7 +1186,7 @@ namespace DeviceSDK
         /// <returns>返回自动关闭电源的按分钟计算的延时</returns>
         public byte GetShutDelay()
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETSHUTDELAY, 0);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETSHUTDELAY, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1209,7 +1209,7 @@ namespace DeviceSDK
         /// <param name="nMinute">自动关闭电源的延时(分钟计量)，0表示不启用自动关闭电源功能(只有电源接通才能生效)</param>
         public void SetShutDelay(byte nMinute)
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_SETSHUTDELAY, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETSHUTDELAY, sizeof(byte));
             Response oRes;
 
             // Zero turns the automatic power-off off.
@@ -1226,7 +1226,7 @@ namespace DeviceSDK
         /// <returns>返回模式代码(详细查看协议标准说明)</returns>
         public byte GetBeepMode()
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETBEEPMODE, 0);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETBEEPMODE, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1247,7 +1247,7 @@ namespace DeviceSDK
         /// <param name="nMode">模式代码(详细查看协议标准说明)</param>
         public void SetBeepMode(byte nMode)
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_SETBEEPMODE, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETBEEPMODE, sizeof(byte));
             Response oRes;
 
             oCmd.Params[0] = nMode;
@@ -1263,7 +1263,7 @@ namespace DeviceSDK
         /// <returns>返回模式代码(详细查看协议标准说明)</returns>
         public byte GetScanMode()
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETSCANMODE, 0);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETSCANMODE, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1284,7 +1284,7 @@ namespace DeviceSDK
         /// <param name="nMode">模式代码(详细查看协议标准说明)</param>
         public void SetScanMode(byte nMode)
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_SETSCANMODE, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETSCANMODE, sizeof(byte));
             Response oRes;
 
             oCmd.Params[0] = nMode;
@@ -1300,7 +1300,7 @@ namespace DeviceSDK
         /// <returns>返回模式代码(详细查看协议标准说明)</returns>
         public byte GetTaskMode()
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETTASKMODE, 0);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKMODE, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1321,7 +1321,7 @@ namespace DeviceSDK
         /// <param name="nMode">模式代码(详细查看协议标准说明)</param>
         public void SetTaskMode(byte nMode)
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_SETTASKMODE, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETTASKMODE, sizeof(byte));
             Response oRes;
 
             oCmd.Params[0] = nMode;
@@ -1345,7 +1345,7 @@ namespace DeviceSDK
         /// <returns>返回获取的任务名</returns>
         public string GetTaskId()
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETTASKID, 0);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKID, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1373,7 +1373,7 @@ namespace DeviceSDK
         {
             int nLen;
             // The name field is a fixed 16 bytes.
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_CREATETASK, 16);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_CREATETASK, 16);
             Response oRes;
 
             // Names longer than 16 characters are cut to 16. Each char is cast to one byte, so
@@ -1397,7 +1397,7 @@ namespace DeviceSDK
         /// <returns>返回存在的任务数量</returns>
         public int GetTaskCount()
         {
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETTASKCNT, 0);
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKCNT, 0);
             Response oRes;
             oRes = ExecuteCmd(oCmd);
             if (oRes.ErrorCode != 0)
@@ -1418,7 +1418,7 @@ namespace DeviceSDK
         public void GetTaskInfo(uint index, out int sof, out int eof)
         {
             // The task index starts at 1 and is sent as 4 little-endian bytes.
-            Command oCmd = new Command((byte)CLA_BTHNADPOS, (byte)INS_GETTASKINFO, sizeof(uint));
+            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKINFO, sizeof(uint));
             Response oRes;
 
             oCmd.Params[0] = (byte)index;

@@ -67,7 +67,7 @@ namespace DeviceSDK
                 }
                 else
                 {
-                    oPackets[i] = new RawPacket(0x20, (byte)(((iFrameId & 0x03) << 6) + oPackets.Length), (byte)i, (short)iPacketSize);
+                    oPackets[i] = new RawPacket(0x20, (byte)(((iFrameId & 0x03) << 6) + oPackets.Length), (byte)i, iPacketSize);
                 }
 
                 if(i==0)

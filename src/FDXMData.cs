@@ -12,12 +12,12 @@ namespace DeviceSDK
         /// <summary>
         /// Bit 0 of Trailer[0] selects DES encryption of the 8 data bytes when building the stream.
         /// </summary>
-        public const byte CRYPTMODE = (byte)1;
+        public const byte CRYPTMODE = 1;
         /// <summary>
         /// Bit 7 of Trailer[0] selects hex mode, where the national number is read through HexCode
         /// and not DigitCode.
         /// </summary>
-        public const byte HEXMODE = (byte)128;
+        public const byte HEXMODE = 128;
 
         //数据，最低位 0 1 2 3 4 5 6 7 8 9 10 11   最高位
         //      01 23 45 67 89 AB CD EF 11 20 30 03 nn nn ed ed    nn:国家码  ed:扩展字段

@@ -916,8 +916,8 @@ namespace DeviceSDK
                 throw new DeviceException(oResponse.ErrorCode);
 
             // The four reply bytes are little-endian.
-            return (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 +
-                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
+            return oResponse.Params[0] + oResponse.Params[1] * 256 +
+                oResponse.Params[2] * 256 * 256 + oResponse.Params[3] * 256 * 256 * 256;
         }
 
         /// <summary>
@@ -1136,8 +1136,8 @@ namespace DeviceSDK
 
             // The four reply bytes are little-endian. This expression is repeated in AddTask and
             // EndTasks.
-            return (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 + 
-                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
+            return oResponse.Params[0] + oResponse.Params[1] * 256 + 
+                oResponse.Params[2] * 256 * 256 + oResponse.Params[3] * 256 * 256 * 256;
         }
 
         /// <summary>
@@ -1288,7 +1288,7 @@ namespace DeviceSDK
                 oCmd.Params[nOffset] = (byte)taskName[nNamecLen];
                 // The high byte is written after the low byte, which is the same UTF-16LE order
                 // that GetTask decodes.
-                oCmd.Params[nOffset+1] = (byte)(((int)taskName[nNamecLen])>>8);
+                oCmd.Params[nOffset+1] = (byte)(taskName[nNamecLen]>>8);
                 nNamecLen++;
                 nOffset+=2;
             }
@@ -1299,8 +1299,8 @@ namespace DeviceSDK
             if (oResponse.ParamsLen < 4)
                 throw new DeviceException(oResponse.ErrorCode);
 
-            return  (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 +
-                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
+            return  oResponse.Params[0] + oResponse.Params[1] * 256 +
+                oResponse.Params[2] * 256 * 256 + oResponse.Params[3] * 256 * 256 * 256;
         }
 
         /// <summary>
@@ -1317,8 +1317,8 @@ namespace DeviceSDK
             if (oResponse.ParamsLen < 4)
                 throw new DeviceException(oResponse.ErrorCode);
 
-            return (int)oResponse.Params[0] + (int)oResponse.Params[1] * 256 +
-                (int)oResponse.Params[2] * 256 * 256 + (int)oResponse.Params[3] * 256 * 256 * 256;
+            return oResponse.Params[0] + oResponse.Params[1] * 256 +
+                oResponse.Params[2] * 256 * 256 + oResponse.Params[3] * 256 * 256 * 256;
         }
         #endregion
 

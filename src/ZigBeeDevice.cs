@@ -126,7 +126,7 @@ namespace DeviceSDK
         /// <param name="dat_len">网络参数长度</param>
         public void SetSystemParms(Byte[] networkparms, Byte dat_len)
         {
-            Command oCmd = new Command(CLA_ZIGBEE, INS_SET_SYSPARMS, (Int16)dat_len);
+            Command oCmd = new Command(CLA_ZIGBEE, INS_SET_SYSPARMS, dat_len);
             // Only the first dat_len bytes of networkparms are sent, so the array must hold at
             // least that many.
             for (int i = 0; i < dat_len; i++)
@@ -235,7 +235,7 @@ namespace DeviceSDK
             // The id is sent low byte first, the same order EUI2NodeID reads: 0x1234 goes out as
             // 0x34, 0x12.
             oCmd.Params[0] = (Byte)nodeid;
-            oCmd.Params[1] = (Byte)(((UInt16)(nodeid)) >> 8);
+            oCmd.Params[1] = (Byte)(nodeid >> 8);
 
             Response oResp = ExecuteCmd(oCmd);
 
@@ -357,7 +357,7 @@ namespace DeviceSDK
             // SetApsFrame, then the payload. For example, an 8-byte header and a 20-byte payload
             // give 30 parameter bytes.
             oCmd.Params[0] = (Byte)nodeid;
-            oCmd.Params[1] = (Byte)((UInt16)nodeid >> 8) ;
+            oCmd.Params[1] = (Byte)(nodeid >> 8) ;
             for (Int32 i = 0; i < headData_len; i++)
             {
                 oCmd.Params[2+i] = headData[i];
@@ -412,7 +412,7 @@ namespace DeviceSDK
             //组合
             Command oCmd = new Command(CLA_ZIGBEE, INS_SEND_BROADCAST, (Int16)(2 + headData_len + payloadData_len));
             oCmd.Params[0] = (Byte)nodeid;
-            oCmd.Params[1] = (Byte)((UInt16)nodeid >> 8);
+            oCmd.Params[1] = (Byte)(nodeid >> 8);
             for (Int32 i = 0; i < headData_len; i++)
             {
                 oCmd.Params[2 + i] = headData[i];

@@ -143,8 +143,8 @@ namespace ZigbeeMessage
             // The profile is fixed; every other header field comes from the caller or a constant.
             apsFrame.profileId            = PROFILE_ID;
             apsFrame.clusterId          = clustID;
-            apsFrame.sourceEndpoint     = (byte)srcEndPoint;
-            apsFrame.destinationEndpoint= (byte)destEndPoint;
+            apsFrame.sourceEndpoint     = srcEndPoint;
+            apsFrame.destinationEndpoint= destEndPoint;
             apsFrame.options            = 0x0440;        //目前数据包是单播
             apsFrame.groupId            = groutID;
             apsFrame.sequence           = 0;
@@ -156,13 +156,13 @@ namespace ZigbeeMessage
             apsdestbuf[1] = (byte)(apsFrame.profileId >> 8);
             apsdestbuf[2] = (byte)(apsFrame.clusterId & 0x00FF);
             apsdestbuf[3] = (byte)(apsFrame.clusterId >> 8);
-            apsdestbuf[4] = (byte)(apsFrame.sourceEndpoint);
-            apsdestbuf[5] = (byte)(apsFrame.destinationEndpoint);
+            apsdestbuf[4] = apsFrame.sourceEndpoint;
+            apsdestbuf[5] = apsFrame.destinationEndpoint;
             apsdestbuf[6] = (byte)(apsFrame.options & 0x00FF);
             apsdestbuf[7] = (byte)(apsFrame.options >> 8);
             apsdestbuf[8] = (byte)(apsFrame.groupId & 0x00FF);
             apsdestbuf[9] = (byte)(apsFrame.groupId >> 8);
-            apsdestbuf[10] = (byte)(apsFrame.sequence);
+            apsdestbuf[10] = apsFrame.sequence;
         }
 
         /// <summary>
@@ -179,17 +179,17 @@ namespace ZigbeeMessage
             // leaves room for.
             myPacket.param = new byte[UART_PARAM_MAX_LEN-1];
             //整理AsciiHexData的长度      
-            dataLen = (raw_datalen < (int)(UART_PARAM_MAX_LEN - 19))   ? (byte)(raw_datalen) : (byte)(UART_PARAM_MAX_LEN - 19);
+            dataLen = (raw_datalen < UART_PARAM_MAX_LEN - 19)   ? (byte)(raw_datalen) : (byte)(UART_PARAM_MAX_LEN - 19);
             dirCtl = dir           ? (byte)0x08   :   (byte)0x00;      //和FIFI正确对应
 
             rspCtl = disable_resp  ? (byte)0x10   :   (byte)0x00;
             //对帧头进行初始化
             myPacket.frm_head.control       = (byte)((0x01|dirCtl|rspCtl) & 0x1b);
-            myPacket.frm_head.frame_no      = (byte)(frame_no);
-            myPacket.frm_head.cmd           = (byte)cmd;
+            myPacket.frm_head.frame_no      = frame_no;
+            myPacket.frm_head.cmd           = cmd;
             // The err argument is ignored: the error byte is always 0.
-            myPacket.frm_head.err_code      = (byte)0x00; 
-            myPacket.frm_head.param_len     = (byte)dataLen; 
+            myPacket.frm_head.err_code      = 0x00; 
+            myPacket.frm_head.param_len     = dataLen; 
             
             //进行载荷参数的拷贝
             if (dataLen!=0)
@@ -198,17 +198,17 @@ namespace ZigbeeMessage
             // The CRC covers the head and payload, dataLen + 5 bytes, and goes in the last byte.
             destbuf = new byte[dataLen+6];
             //对帧头进行初始化
-            destbuf[0]       = (byte)myPacket.frm_head.control;
-            destbuf[1]     = (byte)myPacket.frm_head.frame_no;
-            destbuf[2]           = (byte)myPacket.frm_head.cmd;
-            destbuf[3]      = (byte)myPacket.frm_head.err_code;
-            destbuf[4]     = (byte)myPacket.frm_head.param_len;
+            destbuf[0]       = myPacket.frm_head.control;
+            destbuf[1]     = myPacket.frm_head.frame_no;
+            destbuf[2]           = myPacket.frm_head.cmd;
+            destbuf[3]      = myPacket.frm_head.err_code;
+            destbuf[4]     = myPacket.frm_head.param_len;
             //进行载荷参数的拷贝
             if (dataLen!=0)
             {
                 for (int i = 0; i < dataLen; i++)
                 {
-                    destbuf[i + 5] = (byte)raw_data[i];
+                    destbuf[i + 5] = raw_data[i];
                 }
             }
             //计算出整个帧的CRC，在帧模型的最后
