@@ -972,7 +972,7 @@ namespace DeviceSDK
         /// <summary>
         /// Hand Pos 命令ID
         /// </summary>
-        internal const byte CLA_BTHNADPOS = 0x41;
+        internal const byte CLA_BTHANDPOS = 0x41;
         /// <summary>
         /// 清除扫描记录
         /// </summary>
@@ -1085,7 +1085,7 @@ namespace DeviceSDK
         public void ClearRecords(int iCount)
         {
             // Parameters are an 8-byte password followed by a 4-byte record count.
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_CLEARRECORD, 8 + sizeof(uint));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_CLEARRECORD, 8 + sizeof(uint));
             Response oRes;
 
             // Only the first 8 characters are sent, each cast to one byte, so a password shorter
@@ -1113,7 +1113,7 @@ namespace DeviceSDK
         /// <param name="iCount">内间记录数量，如果为0，表示清除全部</param>
         public void ClearRecords(string strPwd, int iCount)
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_CLEARRECORD, 8 + sizeof(uint));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_CLEARRECORD, 8 + sizeof(uint));
             Response oRes;
 
             // The given password must also hold at least 8 characters; only its first 8 are sent.
@@ -1137,7 +1137,7 @@ namespace DeviceSDK
         /// <returns>返回设备中记录数量</returns>
         public int GetRecordCount()
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETRECORDCOUNT, 0);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETRECORDCOUNT, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1161,7 +1161,7 @@ namespace DeviceSDK
         /// <returns>返回索引记录对应的数据</returns>
         public ScanRecord GetRecord(int nIndex)
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETRECORD, sizeof(uint));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETRECORD, sizeof(uint));
             Response oRes;
 
             // The index is sent as 4 little-endian bytes. For example 0xFFFF becomes FF FF 00 00.
@@ -1186,7 +1186,7 @@ namespace DeviceSDK
         /// <returns>返回自动关闭电源的按分钟计算的延时</returns>
         public byte GetShutDelay()
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETSHUTDELAY, 0);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETSHUTDELAY, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1209,7 +1209,7 @@ namespace DeviceSDK
         /// <param name="nMinute">自动关闭电源的延时(分钟计量)，0表示不启用自动关闭电源功能(只有电源接通才能生效)</param>
         public void SetShutDelay(byte nMinute)
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETSHUTDELAY, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_SETSHUTDELAY, sizeof(byte));
             Response oRes;
 
             // Zero turns the automatic power-off off.
@@ -1226,7 +1226,7 @@ namespace DeviceSDK
         /// <returns>返回模式代码(详细查看协议标准说明)</returns>
         public byte GetBeepMode()
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETBEEPMODE, 0);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETBEEPMODE, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1247,7 +1247,7 @@ namespace DeviceSDK
         /// <param name="nMode">模式代码(详细查看协议标准说明)</param>
         public void SetBeepMode(byte nMode)
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETBEEPMODE, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_SETBEEPMODE, sizeof(byte));
             Response oRes;
 
             oCmd.Params[0] = nMode;
@@ -1263,7 +1263,7 @@ namespace DeviceSDK
         /// <returns>返回模式代码(详细查看协议标准说明)</returns>
         public byte GetScanMode()
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETSCANMODE, 0);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETSCANMODE, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1284,7 +1284,7 @@ namespace DeviceSDK
         /// <param name="nMode">模式代码(详细查看协议标准说明)</param>
         public void SetScanMode(byte nMode)
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETSCANMODE, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_SETSCANMODE, sizeof(byte));
             Response oRes;
 
             oCmd.Params[0] = nMode;
@@ -1300,7 +1300,7 @@ namespace DeviceSDK
         /// <returns>返回模式代码(详细查看协议标准说明)</returns>
         public byte GetTaskMode()
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKMODE, 0);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETTASKMODE, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1321,7 +1321,7 @@ namespace DeviceSDK
         /// <param name="nMode">模式代码(详细查看协议标准说明)</param>
         public void SetTaskMode(byte nMode)
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_SETTASKMODE, sizeof(byte));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_SETTASKMODE, sizeof(byte));
             Response oRes;
 
             oCmd.Params[0] = nMode;
@@ -1345,7 +1345,7 @@ namespace DeviceSDK
         /// <returns>返回获取的任务名</returns>
         public string GetTaskId()
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKID, 0);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETTASKID, 0);
             Response oRes;
 
             oRes = ExecuteCmd(oCmd);
@@ -1373,7 +1373,7 @@ namespace DeviceSDK
         {
             int nLen;
             // The name field is a fixed 16 bytes.
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_CREATETASK, 16);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_CREATETASK, 16);
             Response oRes;
 
             // Names longer than 16 characters are cut to 16. Each char is cast to one byte, so
@@ -1397,7 +1397,7 @@ namespace DeviceSDK
         /// <returns>返回存在的任务数量</returns>
         public int GetTaskCount()
         {
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKCNT, 0);
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETTASKCNT, 0);
             Response oRes;
             oRes = ExecuteCmd(oCmd);
             if (oRes.ErrorCode != 0)
@@ -1418,7 +1418,7 @@ namespace DeviceSDK
         public void GetTaskInfo(uint index, out int sof, out int eof)
         {
             // The task index starts at 1 and is sent as 4 little-endian bytes.
-            Command oCmd = new Command(CLA_BTHNADPOS, INS_GETTASKINFO, sizeof(uint));
+            Command oCmd = new Command(CLA_BTHANDPOS, INS_GETTASKINFO, sizeof(uint));
             Response oRes;
 
             oCmd.Params[0] = (byte)index;

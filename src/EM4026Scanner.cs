@@ -8,12 +8,12 @@ namespace DeviceSDK
     /// </summary>
     public class EM4026Scanner:TTFTag
     {
-        private const byte ICC_TYPE_EM4206 = 0xe2;
-        private const byte INS_EM4206_START = 0x00;
-        private const byte INS_EM4206_STOP = 0x01;
-        private const byte INS_EM4206_GETCOUNT = 0x02;
-        private const byte INS_EM4206_GETTAG = 0x03;
-        private const byte INS_EM4206_CLEAR = 0x05;
+        private const byte ICC_TYPE_EM4026 = 0xe2;
+        private const byte INS_EM4026_START = 0x00;
+        private const byte INS_EM4026_STOP = 0x01;
+        private const byte INS_EM4026_GETCOUNT = 0x02;
+        private const byte INS_EM4026_GETTAG = 0x03;
+        private const byte INS_EM4026_CLEAR = 0x05;
 
 		public EM4026Scanner(Device oReader):base(oReader){}
 
@@ -33,8 +33,8 @@ namespace DeviceSDK
             // Params are a leading 0, the tag type, the instruction and a flag byte.
             Command oCmd = new Command(0x11, 0x05, 4);
             oCmd.Params[0] = 0;
-            oCmd.Params[1] = ICC_TYPE_EM4206;
-            oCmd.Params[2] = INS_EM4206_START;
+            oCmd.Params[1] = ICC_TYPE_EM4026;
+            oCmd.Params[2] = INS_EM4026_START;
             if (bSwitchOff)
             {
                 // The new array is zero, so this OR leaves only bit 0 set, which asks the reader
@@ -57,8 +57,8 @@ namespace DeviceSDK
         {
             Command oCmd = new Command(0x11, 0x05, 3);
             oCmd.Params[0] = 0;
-            oCmd.Params[1] = ICC_TYPE_EM4206;
-            oCmd.Params[2] = INS_EM4206_STOP;
+            oCmd.Params[1] = ICC_TYPE_EM4026;
+            oCmd.Params[2] = INS_EM4026_STOP;
 
             Response oRsp = m_oDevice.ExecuteCmd(oCmd);
 
@@ -72,8 +72,8 @@ namespace DeviceSDK
         {
             Command oCmd = new Command(0x11, 0x05, 3);
             oCmd.Params[0] = 0;
-            oCmd.Params[1] = ICC_TYPE_EM4206;
-            oCmd.Params[2] = INS_EM4206_CLEAR;
+            oCmd.Params[1] = ICC_TYPE_EM4026;
+            oCmd.Params[2] = INS_EM4026_CLEAR;
 
             Response oRsp = m_oDevice.ExecuteCmd(oCmd);
 
@@ -88,8 +88,8 @@ namespace DeviceSDK
         {
             Command oCmd = new Command(0x11, 0x05, 3);
             oCmd.Params[0] = 0;
-            oCmd.Params[1] = ICC_TYPE_EM4206;
-            oCmd.Params[2] = INS_EM4206_GETCOUNT;
+            oCmd.Params[1] = ICC_TYPE_EM4026;
+            oCmd.Params[2] = INS_EM4026_GETCOUNT;
             
             Response oRsp = m_oDevice.ExecuteCmd(oCmd);
 
@@ -110,8 +110,8 @@ namespace DeviceSDK
         {
             Command oCmd = new Command(0x11, 0x05, 4);
             oCmd.Params[0] = 0;
-            oCmd.Params[1] = ICC_TYPE_EM4206;
-            oCmd.Params[2] = INS_EM4206_GETTAG;
+            oCmd.Params[1] = ICC_TYPE_EM4026;
+            oCmd.Params[2] = INS_EM4026_GETTAG;
             // The index is not checked against GetCount here; the device decides whether it is
             // valid.
             oCmd.Params[3] = index;

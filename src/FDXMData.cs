@@ -274,9 +274,9 @@ namespace DeviceSDK
             plainData[10] = m_trailer[2];
 
             //生成校验码
-            int m_crc = Assistant.GetCrc16L(plainData, 0, 8 + 3);
-            plainData[11] = (byte)(m_crc);
-            plainData[12] = (byte)(m_crc >> 8);
+            int nCrc = Assistant.GetCrc16L(plainData, 0, 8 + 3);
+            plainData[11] = (byte)(nCrc);
+            plainData[12] = (byte)(nCrc >> 8);
 
             FDXMStream.SetAll(false);
             // The header is ten zero bits followed by a one bit at index 10.
@@ -405,11 +405,11 @@ namespace DeviceSDK
             }
 
             //生成校验码
-            int m_crc1 = Assistant.GetCrc16L(bytTmp, 0, 8 + 3);
+            int nCrc1 = Assistant.GetCrc16L(bytTmp, 0, 8 + 3);
             // The CRC is read low byte first, matching how CreateFDXM writes it.
-            int m_crc2 = bytTmp[8 + 3] + bytTmp[8 + 3 + 1] * 256;
+            int nCrc2 = bytTmp[8 + 3] + bytTmp[8 + 3 + 1] * 256;
 
-            if (m_crc1 != m_crc2) { return null; }  //CRC未通过
+            if (nCrc1 != nCrc2) { return null; }  //CRC未通过
             try
             {
                 // Exceptions from decryption or copying are turned into null, the same result as a

@@ -255,13 +255,13 @@ namespace DeviceSDK
                 // A time before 2000 gives a negative span, which does not fit the unsigned 32-bit
                 // seconds field.
                 System.TimeSpan ts = ScanTime - new System.DateTime(2000, 1, 1);
-                uint dates = (uint)ts.TotalSeconds;
+                uint nSeconds = (uint)ts.TotalSeconds;
                 // The seconds are stored little-endian; for example, 0x01020304 is stored as the
                 // bytes 04 03 02 01.
-                oRaws[0] = (byte)(dates);
-                oRaws[1] = (byte)(dates / 0x100);
-                oRaws[2] = (byte)(dates / 0x100 / 0x100);
-                oRaws[3] = (byte)(dates / 0x100 / 0x100 / 0x100);
+                oRaws[0] = (byte)(nSeconds);
+                oRaws[1] = (byte)(nSeconds / 0x100);
+                oRaws[2] = (byte)(nSeconds / 0x100 / 0x100);
+                oRaws[3] = (byte)(nSeconds / 0x100 / 0x100 / 0x100);
 
                 // record data
                 oRaws[5] = (byte)oTagData.Length;
@@ -290,11 +290,11 @@ namespace DeviceSDK
                 m_oRaws[4] = (Byte)(this.ScanType);
 
                 TimeSpan ts = scanTime - new System.DateTime(2000,1,1);
-                uint dates = (uint)ts.TotalSeconds;
-                m_oRaws[0] = (Byte)(dates);
-                m_oRaws[1] = (Byte)(dates / 0x100);
-                m_oRaws[2] = (Byte)(dates / 0x100 / 0x100);
-                m_oRaws[3] = (Byte)(dates / 0x100 / 0x100 / 0x100);
+                uint nSeconds = (uint)ts.TotalSeconds;
+                m_oRaws[0] = (Byte)(nSeconds);
+                m_oRaws[1] = (Byte)(nSeconds / 0x100);
+                m_oRaws[2] = (Byte)(nSeconds / 0x100 / 0x100);
+                m_oRaws[3] = (Byte)(nSeconds / 0x100 / 0x100 / 0x100);
 
                 m_oRaws[5] = (Byte)scanData.Length;
                 Array.Copy(scanData, 0, m_oRaws, 6, scanData.Length);
@@ -1279,17 +1279,17 @@ namespace DeviceSDK
             oCmd.Params[16] = repeatMode;
             oCmd.Params[17] = 0;
 
-            int nNamecLen = 0;
+            int nNameLen = 0;
             int nOffset = 18;
             // Names longer than 15 characters are truncated. Shorter names are left zero-padded,
             // which ends the name at the first zero.
-            while (nNamecLen < taskName.Length && nNamecLen < 15)
+            while (nNameLen < taskName.Length && nNameLen < 15)
             {
-                oCmd.Params[nOffset] = (byte)taskName[nNamecLen];
+                oCmd.Params[nOffset] = (byte)taskName[nNameLen];
                 // The high byte is written after the low byte, which is the same UTF-16LE order
                 // that GetTask decodes.
-                oCmd.Params[nOffset+1] = (byte)(taskName[nNamecLen]>>8);
-                nNamecLen++;
+                oCmd.Params[nOffset+1] = (byte)(taskName[nNameLen]>>8);
+                nNameLen++;
                 nOffset+=2;
             }
 

@@ -50,60 +50,60 @@ namespace DeviceSDK.Miscellaneous
         //加密
         public byte [] Encrypt(byte[] pIn)
 		{  
-			DesBox m_DesBox = new DesBox();
+			DesBox oDesBox = new DesBox();
 
 			//转换8字节byte数组到Int32数组
-			m_DesBox.BitToByte(pIn);
+			oDesBox.BitToByte(pIn);
 			 
 			//初始置换
-			m_DesBox.Des_IP();
+			oDesBox.Des_IP();
 			 
 			//16轮交换置换
 			for(byte i = 0;i < 16;i ++)
 			{ 
 				// Each round expands the right half, mixes in subkey i, substitutes, permutes and
 				// then swaps halves.
-				m_DesBox.Des_E();
-				m_DesBox.Des_XR(m_keyInfo[i]);
-				m_DesBox.Des_S();
-				m_DesBox.Des_P();
-				m_DesBox.Des_XT(i);
+				oDesBox.Des_E();
+				oDesBox.Des_XR(m_keyInfo[i]);
+				oDesBox.Des_S();
+				oDesBox.Des_P();
+				oDesBox.Des_XT(i);
 			}
 			
 			//反转置换
-			m_DesBox.Des_UNIP();
+			oDesBox.Des_UNIP();
 
 			//转换Int32数组到8字节byte数组
-			return m_DesBox.ByteToBit();
+			return oDesBox.ByteToBit();
 		}
 		
 		//解密
 		public byte [] Decrypt(byte[] pIn)
 		{
-            DesBox m_DesBox = new DesBox();
+            DesBox oDesBox = new DesBox();
 
             //转换8字节byte数组到Int32数组
-            m_DesBox.BitToByte(pIn);
+            oDesBox.BitToByte(pIn);
 			 
 			//初始置换
-            m_DesBox.Des_IP();
+            oDesBox.Des_IP();
              
 			//16轮交换置换
             for(byte i = 0;i < 16;i ++)
 			{ 
-				m_DesBox.Des_E();
+				oDesBox.Des_E();
 				// Decryption runs the same rounds with the subkeys in reverse order, 15 down to 0.
-				m_DesBox.Des_XR(m_keyInfo[15 - i]);
-				m_DesBox.Des_S();
-				m_DesBox.Des_P();
-				m_DesBox.Des_XT(i);
+				oDesBox.Des_XR(m_keyInfo[15 - i]);
+				oDesBox.Des_S();
+				oDesBox.Des_P();
+				oDesBox.Des_XT(i);
 			}
 			
 			//反转置换
-            m_DesBox.Des_UNIP();
+            oDesBox.Des_UNIP();
 			
 			//转换Int32数组到8字节byte数组
-            return m_DesBox.ByteToBit();
+            return oDesBox.ByteToBit();
 		}
  	}
 }

@@ -66,7 +66,7 @@ namespace ZigbeeMessage
 
 
         #endregion  //end define
-        #region prvate variables defines
+        #region private variables defines
         private EmberApsFrame apsFrame;
         internal byte[] CRC8TABLE = new byte[]{
             0, 29, 58, 39, 116, 105, 78, 83, 
@@ -103,7 +103,7 @@ namespace ZigbeeMessage
             151, 138, 173, 176, 227, 254, 217, 196};
 
         #endregion
-        #region prvate functions defines
+        #region private functions defines
 
         /// <summary>
         /// Table-driven CRC-8: one lookup per byte, indexed by the running value XOR the data byte.
