@@ -132,9 +132,8 @@ namespace DeviceSDK
                 {
                     throw new Exception("CODE MODE ERROR!");
                 }
-                byte[] m_bufTmp = Assistant.HexToBytes(value);
                 // Needs at least 5 bytes from the hex string, or Array.Copy throws.
-                Array.Copy(m_bufTmp, m_data, 5);
+                Array.Copy(Assistant.HexToBytes(value), m_data, 5);
             }
         }
 

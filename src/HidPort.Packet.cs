@@ -55,8 +55,7 @@ namespace DeviceSDK
         /// <param name="oPacket"></param>
         public void SendRawPacket(RawPacket oPacket)
         {
-            byte[] oPacketData = HIDPort.CreateRaw(this.ReportId,oPacket);
-            SendRaw(oPacketData);
+            SendRaw(HIDPort.CreateRaw(this.ReportId,oPacket));
         }
 
         /// <summary>
@@ -67,8 +66,7 @@ namespace DeviceSDK
         {
             byte[] buff = RecvRaw(this.ReportId);
             // Byte 0, the report id, is skipped, and all remaining report bytes are passed on.
-            RawPacket oPacket = new RawPacket(buff, 1, (Int16)(buff.Length-1));
-            return oPacket;
+            return new RawPacket(buff, 1, (Int16)(buff.Length-1));
         }
     }
 }

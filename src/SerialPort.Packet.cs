@@ -33,8 +33,7 @@ namespace DeviceSDK
         protected void RequestDataPacket(byte nFrameOption, byte nFrameIndex)
         {
             // A frame request carries control byte 0xa0, the given option and index, and no data.
-            RawPacket oAck = new RawPacket(0xa0, nFrameOption, nFrameIndex, 0);
-            SendRawPacket(oAck);
+            SendRawPacket(new RawPacket(0xa0, nFrameOption, nFrameIndex, 0));
         }
 
         /// <summary>

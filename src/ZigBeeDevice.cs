@@ -218,8 +218,7 @@ namespace DeviceSDK
                 throw new DeviceException(oResp.ErrorCode);
 
             // The node id comes back low byte first: bytes 0x34, 0x12 give 0x1234.
-            UInt16 nodeid = (UInt16)(oResp.Params[0] + oResp.Params[1] * 256);
-            return nodeid;
+            return (UInt16)(oResp.Params[0] + oResp.Params[1] * 256);
 
         }
 
@@ -273,9 +272,7 @@ namespace DeviceSDK
             if (oResp.Params.Length < 4)
                 throw new DeviceException(oResp.ErrorCode);
 
-            UInt32 nodeCount = (UInt32)oResp.Params[0];
-
-            return nodeCount;
+            return oResp.Params[0];
         }
 
         /// <summary>
