@@ -85,14 +85,14 @@ namespace DeviceSDK.Miscellaneous
         private byte[] m_f = new byte[32];
 
         //8字节转为64位
-        public void BitToByte(byte[] pIn)
+        public void ByteToBit(byte[] pIn)
         {
             for (int i = 0; i < 64; i++)
                 m_bits[i] = (byte)((pIn[i / 8] >> (7 - i % 8)) & 1);
         }
 
         //64位转为8字节
-        public byte[] ByteToBit()
+        public byte[] BitToByte()
         {
             byte[] pOut = new byte[8];
             for (int i = 0; i < 64; i++)

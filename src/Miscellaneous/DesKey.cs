@@ -24,7 +24,7 @@ namespace DeviceSDK.Miscellaneous
             DesBox oDesBox = new DesBox();
 
             //byte[]转Int32
-            oDesBox.BitToByte(oKey);
+            oDesBox.ByteToBit(oKey);
 
             //反序置换
             oDesBox.Des_KP1();
@@ -53,7 +53,7 @@ namespace DeviceSDK.Miscellaneous
 			DesBox oDesBox = new DesBox();
 
 			//转换8字节byte数组到Int32数组
-			oDesBox.BitToByte(pIn);
+			oDesBox.ByteToBit(pIn);
 			 
 			//初始置换
 			oDesBox.Des_IP();
@@ -74,7 +74,7 @@ namespace DeviceSDK.Miscellaneous
 			oDesBox.Des_UNIP();
 
 			//转换Int32数组到8字节byte数组
-			return oDesBox.ByteToBit();
+			return oDesBox.BitToByte();
 		}
 		
 		//解密
@@ -83,7 +83,7 @@ namespace DeviceSDK.Miscellaneous
             DesBox oDesBox = new DesBox();
 
             //转换8字节byte数组到Int32数组
-            oDesBox.BitToByte(pIn);
+            oDesBox.ByteToBit(pIn);
 			 
 			//初始置换
             oDesBox.Des_IP();
@@ -103,7 +103,7 @@ namespace DeviceSDK.Miscellaneous
             oDesBox.Des_UNIP();
 			
 			//转换Int32数组到8字节byte数组
-            return oDesBox.ByteToBit();
+            return oDesBox.BitToByte();
 		}
  	}
 }
