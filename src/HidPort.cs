@@ -185,12 +185,12 @@ namespace DeviceSDK
                 }while(m_hPort.ToInt32() == Win32SDK.INVALID_HANDLE_VALUE);
             }
 
-            IntPtr HidHandle;
-            if (Win32SDK.HidD_GetPreparsedData(m_hPort, out HidHandle))
+            IntPtr hPreparsedData;
+            if (Win32SDK.HidD_GetPreparsedData(m_hPort, out hPreparsedData))
             {
-                Win32SDK.HidP_GetCaps(HidHandle, out this.m_Capabilities);
+                Win32SDK.HidP_GetCaps(hPreparsedData, out this.m_Capabilities);
                 // The preparsed data is needed only for the capabilities and is freed at once.
-                Win32SDK.HidD_FreePreparsedData(ref HidHandle);
+                Win32SDK.HidD_FreePreparsedData(ref hPreparsedData);
                 
                 //如果verison_number=0x200，
                 //那么该HID设备是老版本，因此设置reporid = 1;
